@@ -125,6 +125,18 @@ namespace DrawFix.Pages
             return _filesListScrollViewer;
         }
 
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match) return match;
+                var descendant = FindVisualChild<T>(child);
+                if (descendant != null) return descendant;
+            }
+            return null;
+        }
+
         private void FilesListBox_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             var textPosition = FilesListBox.GetPositionFromPoint(e.GetPosition(FilesListBox), false);

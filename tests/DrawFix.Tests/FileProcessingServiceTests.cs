@@ -1,0 +1,64 @@
+using System.IO;
+using System.Threading.Tasks;
+using DrawFix.Services;
+using Xunit;
+
+namespace DrawFix.Tests
+{
+    public class FileProcessingServiceTests : Sandbox
+    {
+        [Fact]
+        public async Task SoundDrawingIsCleanedInPlaceAndKeptAsBak()
+        {
+            InstallAutoCAD("accoreconsole", "acad");
+            var baseTemp = new ProcessingConfig().BaseTempFolder;
+            Directory.CreateDirectory(Path.Combine(baseTemp, "20200101000000000"));
+            var file = Drawing("plan.dwg", "line 1");
+            var messages = new Messages();
+
+            Assert.True(await new FileProcessingService().ProcessFileAsync(file, messages));
+
+            Assert.Contains("✓ Processing complete.", messages);
+            Assert.Equal("line 1\n", File.ReadAllText(Path.ChangeExtension(file, ".bak")));
+            Assert.Equal("line 1\n", File.ReadAllText(file));
+            Assert.Empty(Directory.GetDirectories(baseTemp));
+        }
+
+        [Fact]
+        public async Task DamagedDrawingIsRecoveredThroughAcad()
+        {
+            InstallAutoCAD("accoreconsole", "acad");
+            var file = Drawing("plan.dwg", "line 1", "DAMAGED");
+            var messages = new Messages();
+
+            Assert.True(await new FileProcessingService().ProcessFileAsync(file, messages));
+
+            Assert.Contains("✓ Processing complete (with recovery).", messages);
+            Assert.Equal("line 1\n", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public async Task DamagedDrawingWithoutAcadFailsAndKeepsTheOriginal()
+        {
+            InstallAutoCAD("accoreconsole");
+            var file = Drawing("plan.dwg", "line 1", "DAMAGED");
+            var messages = new Messages();
+
+            Assert.False(await new FileProcessingService().ProcessFileAsync(file, messages));
+
+            Assert.Equal("✗ Error: Result file not created.", messages[^1]);
+            Assert.Equal("line 1\nDAMAGED\n", File.ReadAllText(file));
+            Assert.False(File.Exists(Path.ChangeExtension(file, ".bak")));
+        }
+
+        [Fact]
+        public async Task WithoutAutoCADNothingRuns()
+        {
+            var messages = new Messages();
+
+            Assert.False(await new FileProcessingService().ProcessFileAsync(Drawing("plan.dwg", "line 1"), messages));
+
+            Assert.Equal(new[] { "✗ Error: AutoCAD not found" }, messages);
+        }
+    }
+}
