@@ -632,13 +632,13 @@ namespace DrawFix.Pages
                         long sizeAfterForRec = -1;
                         var fileStartTime = DateTime.Now;
                         // Progress text may start with "[bold]", which is six characters and is
-                        // stripped. A "Recovery complete" or any "timeout" text sets the flags
+                        // stripped. A "(with recovery)" or any "timeout" text sets the flags
                         // stored in the session record.
                         var progress = new Progress<string>(status =>
                         {
                             bool bold = status.StartsWith("[bold]");
                             if (bold) status = status.Substring(6);
-                            if (status.Contains("Recovery complete")) usedRecovery = true;
+                            if (status.Contains("(with recovery)")) usedRecovery = true;
                             if (status.IndexOf("timeout", StringComparison.OrdinalIgnoreCase) >= 0) timedOut = true;
                             string msg = isParallel ? prefix + status : status;
                             if (status.StartsWith("✓"))
