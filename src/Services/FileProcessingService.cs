@@ -239,9 +239,9 @@ namespace DrawFix.Services
                 // UI thread, responsive during the wait.
                 if (!await Task.Run(() => process.WaitForExit(_timeoutMs)))
                 {
-                    // In visible mode this kills only cmd.exe, and the console it started may keep
-                    // running.
-                    process.Kill();
+                    // The whole tree is killed, so in visible mode the console that cmd.exe started
+                    // ends with it.
+                    process.Kill(entireProcessTree: true);
                     ReportProgress(progress, "✗ Error: Process timeout");
                     return false;
                 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using DrawFix.Services;
@@ -59,6 +60,33 @@ namespace DrawFix.Tests
             Assert.False(await new FileProcessingService().ProcessFileAsync(Drawing("plan.dwg", "line 1"), messages));
 
             Assert.Equal(new[] { "✗ Error: AutoCAD not found" }, messages);
+        }
+
+        [Fact]
+        public async Task AVisibleRunPastTheTimeoutEndsTheConsoleWithItsWindow()
+        {
+            InstallAutoCAD("accoreconsole");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(AppContext.BaseDirectory, "stubs") + ":" + path);
+            try
+            {
+                var service = new FileProcessingService();
+                service.SetTimeout(1);
+                var messages = new Messages();
+
+                Assert.False(await service.ProcessFileAsync(Drawing("plan.dwg", "HANG"), messages, silentMode: false));
+
+                Assert.Contains("✗ Error: Process timeout", messages);
+                await Task.Delay(500);
+                Assert.DoesNotContain(Directory.GetDirectories("/proc"), dir => ReadCommandLine(dir).Contains(Root));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
+        private static string ReadCommandLine(string processFolder)
+        {
+            try { return File.ReadAllText(Path.Combine(processFolder, "cmdline")); }
+            catch (IOException) { return ""; }
         }
     }
 }
