@@ -36,6 +36,7 @@ namespace DrawFix.Pages
         private DispatcherTimer? _scrollRestoreTimer;
         private ScrollViewer? _filesListScrollViewer;
         private int _currentProcessingIndex = -1;
+        private string? _currentProcessingFile;
         private List<SessionFileRecord> _sessionRecords = new();
         private readonly object _recordsLock = new();
         private DateTime _sessionStart;
@@ -100,7 +101,8 @@ namespace DrawFix.Pages
             var sv = GetFilesListScrollViewer();
             if (sv == null) return;
 
-            var para = FilesListBox.Document.Blocks.OfType<Paragraph>().ElementAtOrDefault(_currentProcessingIndex);
+            // The row is looked up by file, because rows can be deleted from the list during a run.
+            var para = FilesListBox.Document.Blocks.OfType<Paragraph>().ElementAtOrDefault(_selectedFiles.IndexOf(_currentProcessingFile!));
             if (para == null) return;
 
             // Ensure the document layout is up to date before measuring
@@ -109,11 +111,12 @@ namespace DrawFix.Pages
             var charRect = para.ContentStart.GetCharacterRect(LogicalDirection.Forward);
             // The offset puts the paragraph's first character in the middle of the viewport. For
             // example, with offset 400, character top 300 and viewport height 200, the new offset
-            // is 400 + 300 - 100 = 600. It is clamped at 0 near the top.
-            var targetOffset = sv.VerticalOffset + charRect.Top - sv.ViewportHeight / 2;
+            // is 400 + 300 - 100 = 600. It is clamped to the scrollable range near the top and end.
+            var targetOffset = Math.Clamp(sv.VerticalOffset + charRect.Top - sv.ViewportHeight / 2, 0, sv.ScrollableHeight);
 
-            _isProgrammaticScroll = true;
-            sv.ScrollToVerticalOffset(Math.Max(0, targetOffset));
+            // An unchanged offset raises no ScrollChanged that would clear the flag.
+            _isProgrammaticScroll = targetOffset != sv.VerticalOffset;
+            sv.ScrollToVerticalOffset(targetOffset);
         }
 
         private ScrollViewer? GetFilesListScrollViewer()
@@ -613,9 +616,10 @@ namespace DrawFix.Pages
                             return;
                         }
 
-                        _fileStatuses[inputFile] = FileStatus.Processing;
+                        // A file deleted from the list during the run gets no status back.
+                        if (_selectedFiles.Contains(inputFile)) _fileStatuses[inputFile] = FileStatus.Processing;
                         _fileStartTimes[inputFile] = DateTime.Now;
-                        if (!isParallel) _currentProcessingIndex = i;
+                        if (!isParallel) { _currentProcessingIndex = i; _currentProcessingFile = inputFile; }
                         UpdateFilesList();
                         if (!isParallel) ScrollToProcessingFile();
 
@@ -688,7 +692,8 @@ namespace DrawFix.Pages
                         if (!success)
                             _fileErrorReasons[inputFile] = token.IsCancellationRequested ? "Cancelled"
                                 : timedOut ? "Timeout" : "Failed";
-                        _fileStatuses[inputFile] = success ? FileStatus.Success : FileStatus.Error;
+                        if (_selectedFiles.Contains(inputFile))
+                            _fileStatuses[inputFile] = success ? FileStatus.Success : FileStatus.Error;
                         UpdateFilesList();
                         // The same integer percent as for missing files, so a run with missing
                         // files still reaches 100.
