@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -12,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using DrawFix.Services;
 
 namespace DrawFix.Pages
@@ -43,7 +41,7 @@ namespace DrawFix.Pages
         private Dictionary<string, DateTime> _fileStartTimes = new();
         private Dictionary<string, TimeSpan> _fileElapsedTimes = new();
         private Dictionary<string, string> _fileErrorReasons = new();
-        private DispatcherTimer? _blinkTimer;
+        private DispatcherTimer? _listRefreshTimer;
         private static readonly SolidColorBrush HoverBrush = new SolidColorBrush(Color.FromArgb(80, 135, 206, 235));
         private static readonly SolidColorBrush SelectionBrush = new SolidColorBrush(Color.FromArgb(140, 51, 153, 255));
 
@@ -155,7 +153,7 @@ namespace DrawFix.Pages
                 return;
             }
 
-            int index = GetParagraphIndex(para!);
+            int index = GetParagraphIndex(para);
             // Blocks and _selectedFiles are kept in the same order by UpdateFilesList, so a
             // paragraph's index is its file's index.
             if (index < 0 || index >= _selectedFiles.Count) return;
@@ -516,9 +514,9 @@ namespace DrawFix.Pages
             var token = _cts.Token;
 
             // Refresh the file list periodically while processing
-            _blinkTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-            _blinkTimer.Tick += (_, _) => { UpdateFilesList(); };
-            _blinkTimer.Start();
+            _listRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            _listRefreshTimer.Tick += (_, _) => { UpdateFilesList(); };
+            _listRefreshTimer.Start();
 
             ProcessButton.Content = "Stop processing";
             PauseButton.IsEnabled = true;
@@ -742,8 +740,8 @@ namespace DrawFix.Pages
                 _currentProcessingIndex = -1;
                 ProcessProgressBar.IsIndeterminate = false;
                 ProcessProgressBar.Value = 0;
-                _blinkTimer?.Stop();
-                _blinkTimer = null;
+                _listRefreshTimer?.Stop();
+                _listRefreshTimer = null;
                 _processingService.RestoreAutomaticPub();
                 // The report is written even after a stop or an error, from whatever records were
                 // added up to that point.
