@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using DrawFix.Services;
 
 namespace DrawFix.Pages
 {
@@ -48,14 +49,14 @@ namespace DrawFix.Pages
             LogFilesList.Items.Clear();
             _sessionFileNames.Clear();
 
-            if (!Directory.Exists("C:\\Garmezo\\DrawFix\\History"))
+            if (!Directory.Exists(LoggingService.HistoryFolder))
             {
                 LogFilesList.Items.Add("(no history)");
                 return;
             }
 
             // Newest first by creation time, so selecting index 0 opens the latest session.
-            var files = Directory.GetFiles("C:\\Garmezo\\DrawFix\\History", "*.md")
+            var files = Directory.GetFiles(LoggingService.HistoryFolder, "*.md")
                                  .OrderByDescending(File.GetCreationTime)
                                  .ToArray();
 
@@ -80,12 +81,12 @@ namespace DrawFix.Pages
             LogFilesList.SelectedIndex = 0;
         }
 
-        // "2026-04-15 083047.md" → "2026-04-15  08:30:47"
+        // "15.04.2026    083047.md" → "15.04.2026  08:30:47"
         private static string FormatSessionName(string fileName)
         {
             var stem = Path.GetFileNameWithoutExtension(fileName);
-            // Expects "date time" with a six-digit time, e.g. "2026-04-15 083047" gives
-            // "2026-04-15  08:30:47"; any other stem is shown unchanged.
+            // Expects "date time" with a six-digit time, e.g. "15.04.2026    083047" gives
+            // "15.04.2026  08:30:47"; any other stem is shown unchanged.
             var parts = stem.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 2 && parts[1].Length == 6)
             {
@@ -106,7 +107,7 @@ namespace DrawFix.Pages
 
             if (!_sessionFileNames.TryGetValue(display, out var fileName)) return;
 
-            var filePath = Path.Combine("C:\\Garmezo\\DrawFix\\History", fileName);
+            var filePath = Path.Combine(LoggingService.HistoryFolder, fileName);
             // Any read or parse failure is shown inline in red instead of leaving the panel empty.
             try
             {
